@@ -160,7 +160,7 @@ public class KoreanTextRecognizer
             int count = 1;
             // OCR often reads 1 as l or I, so those letters count as digits. A prefix like "l2x"
             // is read as a count of 12.
-            var countMatch = Regex.Match(text, @"^([0-9lI]+)\s*[xX\)\(]\s*");
+            var countMatch = Regex.Match(text, @"^([0-9lI]+)\s*[xX×\)\(]\s*");
             if (countMatch.Success)
             {
                 var numStr = countMatch.Groups[1].Value.Replace("l", "1").Replace("I", "1");
@@ -192,7 +192,7 @@ public class KoreanTextRecognizer
             }
 
             // 2. Extract base name: strip count prefix, level patterns, and clean spaces
-            var baseOcr = Regex.Replace(text, @"^[0-9lI]+\s*[xX\)\(]\s*", "");
+            var baseOcr = Regex.Replace(text, @"^[0-9lI]+\s*[xX×\)\(]\s*", "");
             baseOcr = Regex.Replace(baseOcr, @"\(\s*[0-9lI]+\s*레벨\s*\)", "").Trim();
             baseOcr = Regex.Replace(baseOcr, @"[0-9lI]+\s*레벨", "").Trim();
             baseOcr = Regex.Replace(baseOcr, @"스킬\s*레벨\s*[0-9lI]+\s*:\s*", "").Trim();
