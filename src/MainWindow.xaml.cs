@@ -390,6 +390,7 @@ namespace Poe2PriceHelperKR
             // reach the virtual-key mapping below.
             if (_settings.Hotkey.StartsWith("Pad_"))
             {
+                _currentScanHotkeyVk = 0; // 이전 키보드 단축키로는 더 이상 스캔하지 않음
                 TxtStatus.Text = "준비 완료 (게임패드: " + displayName + " 대기 중)";
                 TxtFooterShortcut.Text = "단축키: " + displayName + " 시세 스캔  |  ESC 창 최소화";
                 Log("🎮 게임패드 [" + displayName + "] 단축키 활성화 완료. 컨트롤러에서 해당 버튼을 누르세요.");

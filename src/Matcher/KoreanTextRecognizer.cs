@@ -170,9 +170,10 @@ public class KoreanTextRecognizer
                     count = Math.Max(1, parsedCount);
                 }
             }
-            else if (text.Contains("5개"))
+            else if (Regex.Match(text, @"([0-9lI]+)개") is { Success: true } gaeMatch
+                     && int.TryParse(gaeMatch.Groups[1].Value.Replace("l", "1").Replace("I", "1"), out var parsedGae))
             {
-                count = 5;
+                count = Math.Max(1, parsedGae);
             }
 
             int? level = null;

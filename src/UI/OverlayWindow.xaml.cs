@@ -75,7 +75,7 @@ namespace Poe2PriceHelperKR.UI
         public void DisplayResults(List<RecognizedItemRow> items, Func<RecognizedItemRow, PriceInfo?> priceResolver, int fixedPhysicalRight = 0, int offsetX = 10, bool isAutoScan = false)
         {
             // Stopped first so an earlier countdown cannot hide the results of this call; an
-            // unchanged scan returns without restarting it.
+            // unchanged manual scan restarts it before returning.
             _autoHideTimer.Stop();
 
             if (items == null || items.Count == 0)
@@ -102,6 +102,11 @@ namespace Poe2PriceHelperKR.UI
             if (IsVisible && _lastRenderSignature == signature)
             {
                 // 이미 동일한 매물가 정보가 화면에 출력 중이면 리소스 보호를 위해 재렌더링 생략
+                if (!isAutoScan && AutoHideSeconds > 0)
+                {
+                    _autoHideTimer.Interval = TimeSpan.FromSeconds(AutoHideSeconds);
+                    _autoHideTimer.Start();
+                }
                 return;
             }
             _lastRenderSignature = signature;
