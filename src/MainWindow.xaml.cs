@@ -70,14 +70,14 @@ namespace Poe2PriceHelperKR
             new WindowInteropHelper(_overlay).EnsureHandle();
 
             // 1. OCR 엔진 초기화
-            string dataDir = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "items_ko.json");
-            if (!System.IO.File.Exists(dataDir))
+            string itemsJsonPath = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "items_ko.json");
+            if (!System.IO.File.Exists(itemsJsonPath))
             {
-                dataDir = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "data", "items_ko.json");
+                itemsJsonPath = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "data", "items_ko.json");
             }
             try
             {
-                _recognizer = new KoreanTextRecognizer(dataDir);
+                _recognizer = new KoreanTextRecognizer(itemsJsonPath);
                 Log("✅ 한글 인식 준비 완료");
             }
             catch (Exception ex)
@@ -1004,20 +1004,20 @@ namespace Poe2PriceHelperKR
         {
             try
             {
-                string dir = GetAppDataSettingsPath();
+                string settingsPath = GetAppDataSettingsPath();
                 string localPath = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "settings.json");
 
                 // A settings file next to the executable is copied once into the per-user folder
                 // if none exists there yet. A failed copy still lets it be read from its original
                 // place.
-                if (!System.IO.File.Exists(dir) && System.IO.File.Exists(localPath))
+                if (!System.IO.File.Exists(settingsPath) && System.IO.File.Exists(localPath))
                 {
-                     try { System.IO.File.Copy(localPath, dir, true); } catch { }
+                     try { System.IO.File.Copy(localPath, settingsPath, true); } catch { }
                 }
 
                 // The per-user file wins. The file beside the executable is read only when the
                 // per-user copy is missing.
-                string readPath = System.IO.File.Exists(dir) ? dir : localPath;
+                string readPath = System.IO.File.Exists(settingsPath) ? settingsPath : localPath;
                 if (System.IO.File.Exists(readPath))
                 {
                     string json = System.IO.File.ReadAllText(readPath);
@@ -1043,11 +1043,11 @@ namespace Poe2PriceHelperKR
         {
             try
             {
-                string dir = GetAppDataSettingsPath();
+                string settingsPath = GetAppDataSettingsPath();
                 string json = System.Text.Json.JsonSerializer.Serialize(_settings, new System.Text.Json.JsonSerializerOptions { WriteIndented = true });
                 // The whole file is overwritten on each change. A failure is logged once until a
                 // save succeeds again.
-                System.IO.File.WriteAllText(dir, json);
+                System.IO.File.WriteAllText(settingsPath, json);
                 _saveSettingsFailureReported = false;
             }
             catch (Exception ex)
