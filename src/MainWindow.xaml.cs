@@ -855,21 +855,20 @@ namespace Poe2PriceHelperKR
             {
                 try
                 {
-                    // 호출 시점의 값을 고정해 둔다 —
+                    // 호출 시점에 읽은 league를 끝까지 쓴다 —
                     // await 이후에 CmbLeague.SelectedItem을 다시 읽으면 조회 중 다른 리그로
                     // 바꾼 경우 엉뚱한 이름이 설정에 기록되는 경쟁 상태가 생긴다.
-                    var selectedLeague = league;
-                    _ninjaClient.League = selectedLeague;
-                    _settings.League = selectedLeague;
+                    _ninjaClient.League = league;
+                    _settings.League = league;
                     SaveSettings();
 
-                    Log($"🔄 PoE 2 리그 변경: [{selectedLeague}] - poe.ninja 시세 동기화 중...");
+                    Log($"🔄 PoE 2 리그 변경: [{league}] - poe.ninja 시세 동기화 중...");
                     // force is true so a league switch always refetches instead of reusing cached
                     // prices.
                     bool success = await _ninjaClient.RefreshAsync(force: true);
                     Log(success
-                        ? $"✅ [{selectedLeague}] 실시간 시세 동기화 완료"
-                        : $"ℹ️ [{selectedLeague}] 시세 동기화 실패: " + (_ninjaClient.LastError ?? "원인 불명"));
+                        ? $"✅ [{league}] 실시간 시세 동기화 완료"
+                        : $"ℹ️ [{league}] 시세 동기화 실패: " + (_ninjaClient.LastError ?? "원인 불명"));
                     UpdatePriceStatus(success);
                 }
                 catch (Exception ex)
