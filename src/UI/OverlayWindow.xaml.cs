@@ -148,8 +148,8 @@ namespace Poe2PriceHelperKR.UI
 
             foreach (var p in joined)
             {
-                bool isHighestUnmatched = globalMaxExalted > 0m && !p.Price!.IsEstimate && p.Price.ExaltedValue == globalMaxExalted;
-                Border badge = CreatePriceBadge(p.Item, p.Price!, isHighestUnmatched);
+                bool isHighest = globalMaxExalted > 0m && !p.Price!.IsEstimate && p.Price.ExaltedValue == globalMaxExalted;
+                Border badge = CreatePriceBadge(p.Item, p.Price!, isHighest);
 
                 // 물리 픽셀 좌표를 WPF 논리 픽셀 좌표로 변환
                 double itemY_Physical = p.Item.ScreenY + (p.Item.Height / 2.0);
@@ -187,29 +187,28 @@ namespace Poe2PriceHelperKR.UI
 
         private Border CreatePriceBadge(RecognizedItemRow item, PriceInfo price, bool isHighest = false)
         {
-            bool isHigh = isHighest;
-            var borderColor = isHigh ? (Brush)new BrushConverter().ConvertFrom("#FFD700") : (Brush)new BrushConverter().ConvertFrom("#475569");
-            var priceColor = isHigh ? (Brush)new BrushConverter().ConvertFrom("#FFD700") : (price.IsEstimate ? (Brush)new BrushConverter().ConvertFrom("#94A3B8") : (Brush)new BrushConverter().ConvertFrom("#38BDF8"));
+            var borderColor = isHighest ? (Brush)new BrushConverter().ConvertFrom("#FFD700") : (Brush)new BrushConverter().ConvertFrom("#475569");
+            var priceColor = isHighest ? (Brush)new BrushConverter().ConvertFrom("#FFD700") : (price.IsEstimate ? (Brush)new BrushConverter().ConvertFrom("#94A3B8") : (Brush)new BrushConverter().ConvertFrom("#38BDF8"));
 
             var border = new Border
             {
-                Background = new SolidColorBrush(Color.FromArgb(isHigh ? (byte)250 : (byte)245, (byte)15, (byte)23, (byte)42)),
+                Background = new SolidColorBrush(Color.FromArgb(isHighest ? (byte)250 : (byte)245, 15, 23, 42)),
                 BorderBrush = borderColor,
-                BorderThickness = new Thickness(isHigh ? 2 : 1),
+                BorderThickness = new Thickness(isHighest ? 2 : 1),
                 CornerRadius = new CornerRadius(5),
                 Padding = new Thickness(7, 3, 9, 3),
                 Effect = new DropShadowEffect
                 {
-                    Color = isHigh ? Color.FromArgb(180, 255, 215, 0) : Colors.Black,
-                    BlurRadius = isHigh ? 8 : 6,
-                    Opacity = isHigh ? 0.9 : 0.85,
+                    Color = isHighest ? Color.FromArgb(180, 255, 215, 0) : Colors.Black,
+                    BlurRadius = isHighest ? 8 : 6,
+                    Opacity = isHighest ? 0.9 : 0.85,
                     ShadowDepth = 1
                 }
             };
 
             var panel = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
 
-            // [1] 수량 뱃지 (2개 이상일 때만 활성화)
+            // 수량 뱃지 (2개 이상일 때만 활성화)
             if (item.Count > 1)
             {
                 var countBadge = new Border
